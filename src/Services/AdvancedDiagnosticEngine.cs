@@ -12,7 +12,7 @@ namespace EvtaNia.Services
         {
             foreach (var grid in current.AllGrids)
                 PopulateBreakdown(grid, config);
-            current.TopGrids = current.AllGrids.OrderByDescending(item => item.Pressure.Value).Take(config.TopGridCount).ToList();
+            current.TopGrids = current.AllGrids.Where(item => item.Blocks >= config.MinimumTopGridBlocks).OrderByDescending(item => item.Pressure.Value).Take(config.TopGridCount).ToList();
             current.GridPressureScore = WeightedTop(current.AllGrids.Select(item => item.Pressure.Value));
             current.PhysicsPressureScore = WeightedTop(current.AllGrids.Select(item => item.PressureBreakdown.Physics));
             current.ScriptPressureScore = WeightedTop(current.AllGrids.Select(item => item.PressureBreakdown.Scripts));

@@ -63,7 +63,7 @@ namespace EvtaNia.Services
             return "#" + index + " " + name + "\n" + Gauge("Pressure", score, level);
         }
 
-        public static string Commands(IEnumerable<string> commands)
+        public static string Commands(params string[] commands)
         {
             return string.Join("\n", (commands ?? Enumerable.Empty<string>()).Select(command => "› " + command));
         }

@@ -25,7 +25,7 @@ namespace EvtaNia.Services
                 return "Discord profiler alerts are enabled, but no complete HTTPS Discord webhook URL is configured.";
             }
 
-            return "Discord profiler alerts are enabled. Queue depth: " + QueueDepth + ".";
+            return "Discord profiler alerts are enabled and the webhook URL is valid. Queue depth: " + QueueDepth + ".";
         }
 
         public static Task<string> SendTestAsync(ProfilerPlusConfig config)
