@@ -91,7 +91,7 @@ namespace ProfilerPlus.Tests
 
         public string Url { get; }
 
-        public string Settings(string extra = "") => "<EnableDiscordWebhook>true</EnableDiscordWebhook><DiscordWebhookUrl>" + Url + "main</DiscordWebhookUrl><DiscordRetryCount>0</DiscordRetryCount>" + extra;
+        public string Settings(string extra = "") => "<EnableDiscordWebhook>true</EnableDiscordWebhook><DiscordWebhookUrl>" + Url + "main</DiscordWebhookUrl>" + extra;
 
         public string All() => string.Join("\n", Posts);
 

@@ -185,7 +185,7 @@ namespace ProfilerPlus.Tests
             {
                 host.Run("!profilerplus snapshot", "!profilerplusadmin webhook health", "!profilerplusadmin webhook top", "!profilerplusadmin webhook grid \"Small Arm\"",
                     "!profilerplusadmin webhook player Alice", "!profilerplusadmin webhook world", "!profilerplusadmin webhook test");
-                for (int i = 0; i < 200 && !File.Exists(host.Data("Diagnostics.log")); i++) Thread.Sleep(50);
+                for (int i = 0; i < 200 && !(File.Exists(host.Data("Diagnostics.log")) && File.ReadAllText(host.Data("Diagnostics.log")).Contains("delivered")); i++) Thread.Sleep(50);
                 DiscordProfilerWebhook.FlushAsync(10000).Wait();
                 Assert.Contains("Discord test embed delivered.", File.ReadAllText(host.Data("Diagnostics.log")));
                 string all = receiver.All();
