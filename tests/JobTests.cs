@@ -111,17 +111,19 @@ namespace ProfilerPlus.Tests
         }
 
         [Fact]
-        public void DiscordReceivesOnlineIncidentAndRecoveryEmbeds()
+        public void DiscordReceivesOnlineIncidentEscalationAndRecoveryEmbeds()
         {
             using (var receiver = new Receiver())
             using (var host = new Host(receiver.Settings()))
             {
                 host.Run("!profilerplus snapshot", "simspeed 0.5", "!profilerplus snapshot", "!profilerplus snapshot", "!profilerplus snapshot");
+                host.Plugin.DataStore.GetIncidents(1)[0].TimestampUtc -= TimeSpan.FromMinutes(31);
+                host.Run("!profilerplus snapshot");
                 Thread.Sleep(300);
                 host.Run("simspeed 1", "!profilerplus snapshot");
                 DiscordProfilerWebhook.FlushAsync(10000).Wait();
                 string[] titles = receiver.Posts.Select(post => post.Split(new[] { "\"title\":\"" }, StringSplitOptions.None)[1].Split('"')[0]).ToArray();
-                Assert.Equal(new[] { "DORTATIA PROFILER+ • SERVER ONLINE", "DORTATIA PROFILER+ • PERFORMANCE INCIDENT", "DORTATIA PROFILER+ • INCIDENT RECOVERED" }, titles);
+                Assert.Equal(new[] { "DORTATIA PROFILER+ • SERVER ONLINE", "DORTATIA PROFILER+ • PERFORMANCE INCIDENT", "DORTATIA PROFILER+ • INCIDENT ESCALATED", "DORTATIA PROFILER+ • INCIDENT RECOVERED" }, titles);
                 Assert.All(receiver.Posts, post => Assert.StartsWith("/main {\"username\":\"DORTATIA Profiler+\"", post));
             }
         }

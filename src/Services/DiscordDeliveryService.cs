@@ -18,6 +18,7 @@ namespace EvtaNia.Services
         private static readonly HttpClient client = new HttpClient { Timeout = Timeout.InfiniteTimeSpan };
         private static readonly ConcurrentQueue<Delivery> queue = new ConcurrentQueue<Delivery>();
         private static readonly SemaphoreSlim signal = new SemaphoreSlim(0);
+        private static readonly ConcurrentDictionary<string, bool> escalations = new ConcurrentDictionary<string, bool>();
         private static int pending;
         private static int workerStarted;
 
@@ -34,7 +35,7 @@ namespace EvtaNia.Services
 
         public static void EnqueueIncident(ProfilerPlusConfig config, ProfilerIncident incident, ProfilerSnapshot snapshot)
         {
-            string title = incident.Escalated ? "INCIDENT ESCALATED" : incident.Samples > 1 ? "INCIDENT REMINDER" : "PERFORMANCE INCIDENT";
+            string title = incident.Escalated && escalations.TryAdd(incident.Id, true) ? "INCIDENT ESCALATED" : incident.Samples > 1 || incident.Escalated ? "INCIDENT REMINDER" : "PERFORMANCE INCIDENT";
             var fields = new List<object>
             {
                 Field("Incident", incident.Id + " • " + incident.Severity, true),

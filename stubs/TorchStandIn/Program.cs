@@ -20,8 +20,12 @@ namespace Torch.Server
             string line;
             while ((line = Console.ReadLine()) != null && line.Trim() != "quit")
             {
-                string output = server.Execute(line);
-                if (output.Length > 0) Console.WriteLine(output);
+                try
+                {
+                    string output = server.Execute(line);
+                    if (output.Length > 0) Console.WriteLine(output);
+                }
+                catch (Exception ex) { Console.WriteLine("Console error: " + ex.Message); }
             }
             server.Dispose();
             return 0;
