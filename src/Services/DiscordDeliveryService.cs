@@ -56,7 +56,7 @@ namespace EvtaNia.Services
         {
             Enqueue(config, config.DiscordPerformanceAlertWebhookUrl, "INCIDENT RECOVERED", "Incident " + incident.Id + " recovered: " + incident.Reason, DiagnosticSeverity.Recovery, new List<object>
             {
-                Field("Duration", ((incident.EndedUtc ?? DateTime.UtcNow) - incident.TimestampUtc).ToString(@"hh\:mm\:ss"), true),
+                Field("Duration", ((incident.EndedUtc ?? DateTime.UtcNow) - incident.TimestampUtc).ToString(@"d\.hh\:mm\:ss"), true),
                 Field("Samples", incident.Samples, true),
                 Field("SimSpeed min / avg / now", incident.MinimumSimulationSpeed.ToString("0.000") + " / " + incident.AverageSimulationSpeed.ToString("0.000") + " / " + snapshot.SimulationSpeed.ToString("0.000"), false),
                 Field("Health", Gauge(config, snapshot.HealthScore) + " " + snapshot.Health, false)

@@ -144,7 +144,6 @@ namespace Sandbox.Game.World
 
     public sealed class MyIdentity
     {
-        public long IdentityId { get; set; }
         public string DisplayName { get; set; }
         public ulong SteamId;
         public bool Online;

@@ -29,7 +29,7 @@ namespace Torch.Server
         {
             var session = new MySession();
             foreach (var player in Players)
-                session.Players.Identities[player.IdentityId] = new MyIdentity { IdentityId = player.IdentityId, DisplayName = player.Name, SteamId = player.SteamId, Online = player.Online, Faction = string.IsNullOrEmpty(player.Faction) ? null : new MyFaction { Tag = player.Faction } };
+                session.Players.Identities[player.IdentityId] = new MyIdentity { DisplayName = player.Name, SteamId = player.SteamId, Online = player.Online, Faction = string.IsNullOrEmpty(player.Faction) ? null : new MyFaction { Tag = player.Faction } };
             var entities = new List<MyEntity>();
             for (int i = 0; i < FloatingObjects; i++) entities.Add(new MyFloatingObject());
             for (int i = 0; i < Characters; i++) entities.Add(new MyCharacter());
