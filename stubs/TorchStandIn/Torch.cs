@@ -69,7 +69,7 @@ namespace Torch.Commands
 
 namespace Torch.Commands.Permissions
 {
-    /// <summary>Console commands run at the host's own level, so the stand-in records the level and does not check it.</summary>
+    /// <summary>Console commands run at the host's own level, so the stand-in takes the level and does not check it.</summary>
     [AttributeUsage(AttributeTargets.Method)]
     public sealed class PermissionAttribute : Attribute
     {
