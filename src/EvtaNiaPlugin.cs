@@ -100,8 +100,8 @@ namespace EvtaNia
         {
             try
             {
-                Directory.CreateDirectory(defaultDataDirectory);
-                File.AppendAllText(Path.Combine(defaultDataDirectory, "Diagnostics.log"), DateTime.UtcNow.ToString("o") + " | " + message + Environment.NewLine);
+                Directory.CreateDirectory(Config.DataDirectory);
+                File.AppendAllText(Path.Combine(Config.DataDirectory, "Diagnostics.log"), DateTime.UtcNow.ToString("o") + " | " + message + Environment.NewLine);
             }
             catch (Exception) { }
         }

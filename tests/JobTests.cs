@@ -203,9 +203,10 @@ namespace ProfilerPlus.Tests
         [Fact]
         public void SupportBundleHoldsNoWebhookUrl()
         {
-            using (var host = new Host("<DiscordWebhookUrl>https://discord.com/api/webhooks/1/secret</DiscordWebhookUrl>"))
+            string data = Path.Combine(Path.GetTempPath(), "profilerplus-data-" + Guid.NewGuid().ToString("N"));
+            using (var host = new Host("<DataDirectory>" + data + "</DataDirectory><DiscordWebhookUrl>https://discord.com/api/webhooks/1/secret</DiscordWebhookUrl>"))
             {
-                File.AppendAllText(host.Data("Diagnostics.log"), "posting to https://discord.com/api/webhooks/1/secret\n");
+                host.Plugin.WriteDiagnostic("posting to https://discord.com/api/webhooks/1/secret");
                 string answer = host.Run("!profilerplus snapshot", "!profilerplusadmin supportbundle 5");
                 string path = answer.Substring(answer.IndexOf("Created — ") + "Created — ".Length);
                 using (var zip = ZipFile.OpenRead(path))
@@ -215,6 +216,7 @@ namespace ProfilerPlus.Tests
                         using (var reader = new StreamReader(entry.Open())) Assert.DoesNotContain("secret", reader.ReadToEnd());
                 }
             }
+            Directory.Delete(data, true);
         }
 
         [Fact]

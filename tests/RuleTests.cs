@@ -99,7 +99,7 @@ namespace ProfilerPlus.Tests
             Assert.Equal(MechanicalBlockKind.Rotor, BlockClassification.Mechanical("", "Sandbox.Game.Entities.Blocks.MyMotorAdvancedStator"));
             Assert.Equal(MechanicalBlockKind.None, BlockClassification.Mechanical("MyObjectBuilder_Refinery", "MyRefinery"));
             Assert.Equal(AutomationBlockKind.Timer, BlockClassification.Automation("VRage.ObjectBuilders.MyObjectBuilder_TimerBlock", null));
-            Assert.Equal(AutomationBlockKind.Sensor, BlockClassification.Automation(null, "Outer+MySensor"));
+            Assert.Equal(AutomationBlockKind.Sensor, BlockClassification.Automation(null, "Outer+MySensorBlock"));
             Assert.Equal(AutomationBlockKind.Ai, BlockClassification.Automation("", "Sandbox.MyOffensiveCombatBlock"));
             Assert.Equal(AutomationBlockKind.None, BlockClassification.Automation("MyObjectBuilder_ShipDrill", "MyShipDrill"));
         }

@@ -35,7 +35,7 @@ namespace EvtaNia.Services
             string runtime = Normalize(runtimeType);
             if (EqualsType(runtime, "MyProgrammableBlock")) return AutomationBlockKind.Programmable;
             if (EqualsType(runtime, "MyTimerBlock")) return AutomationBlockKind.Timer;
-            if (EqualsType(runtime, "MySensor")) return AutomationBlockKind.Sensor;
+            if (EqualsType(runtime, "MySensorBlock")) return AutomationBlockKind.Sensor;
             if (EqualsType(runtime, "MyEventControllerBlock")) return AutomationBlockKind.EventController;
             if (runtime.EndsWith("FlightMovementBlock", StringComparison.OrdinalIgnoreCase) || runtime.EndsWith("BasicMissionBlock", StringComparison.OrdinalIgnoreCase)
                 || runtime.EndsWith("OffensiveCombatBlock", StringComparison.OrdinalIgnoreCase) || runtime.EndsWith("DefensiveCombatBlock", StringComparison.OrdinalIgnoreCase)) return AutomationBlockKind.Ai;
