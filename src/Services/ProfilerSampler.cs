@@ -247,10 +247,10 @@ namespace EvtaNia.Services
             double worsening = previous == null ? 0 : Math.Max(0, previous.SimulationSpeed - current.SimulationSpeed);
             foreach (var grid in current.TopGrids.Take(3))
             {
-                GridMetric before = previous != null ? previous.TopGrids.FirstOrDefault(function => function.EntityId == grid.EntityId) : null;
+                GridMetric before = previous != null ? previous.TopGrids.FirstOrDefault(item => item.EntityId == grid.EntityId) : null;
                 int repeats = repeatedGridMatches.ContainsKey(grid.EntityId) ? repeatedGridMatches[grid.EntityId] : 0;
                 int confidence = DiagnosticScoring.Confidence(grid, before, worsening, repeats);
-                incident.Findings.Add(new DiagnosticFinding { Subject = grid.Name, Category = "Grid-associated pressure", Impact = grid.Pressure.Value, Confidence = confidence, ConfidenceLevel = DiagnosticScoring.ConfidenceLevel(confidence), Evidence = string.Join("; ", grid.Pressure.Components.OrderByDescending(function => function.Points).Take(3).Select(function => function.Evidence)), Recommendation = "Inspect the listed active systems and compare SimSpeed with the grid stationary or its activity paused.", Estimated = true });
+                incident.Findings.Add(new DiagnosticFinding { Subject = grid.Name, Category = "Grid-associated pressure", Impact = grid.Pressure.Value, Confidence = confidence, ConfidenceLevel = DiagnosticScoring.ConfidenceLevel(confidence), Evidence = string.Join("; ", grid.Pressure.Components.OrderByDescending(component => component.Points).Take(3).Select(component => component.Evidence)), Recommendation = "Inspect the listed active systems and compare SimSpeed with the grid stationary or its activity paused.", Estimated = true });
             }
             if (current.FloatingObjectCount > 0 && previous != null && current.FloatingObjectCount > previous.FloatingObjectCount * 1.5)
                 incident.Findings.Add(new DiagnosticFinding { Subject = "Floating objects", Category = "Entity pressure", Impact = Math.Min(100, current.EntityPressureScore), Confidence = 65, ConfidenceLevel = "MODERATE", Evidence = "Floating objects increased from " + previous.FloatingObjectCount + " to " + current.FloatingObjectCount + ".", Recommendation = "Review cleanup settings and active mining or grinding operations.", Estimated = true });
@@ -305,7 +305,7 @@ namespace EvtaNia.Services
             }
             catch { return string.Empty; }
         }
-        private static bool ContainsAny(string value, params string[] terms) { return terms.Any(function => value.IndexOf(function, StringComparison.OrdinalIgnoreCase) >= 0); }
+        private static bool ContainsAny(string value, params string[] terms) { return terms.Any(term => value.IndexOf(term, StringComparison.OrdinalIgnoreCase) >= 0); }
         private static bool HasProperty(object value, string name) { return value.GetType().GetProperty(name, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic) != null; }
         private static bool ReadBoolProperty(object value, string name) { try { return Convert.ToBoolean(value.GetType().GetProperty(name, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic)?.GetValue(value, null)); } catch { return false; } }
         private static long ReadFirstLong(object instance, string name)
@@ -345,13 +345,13 @@ namespace EvtaNia.Services
             try
             {
                 object players = MySession.Static.Players;
-                System.Reflection.MethodInfo identityMethod = players.GetType().GetMethods(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic).FirstOrDefault(function => (function.Name == "TryGetIdentity" || function.Name == "GetIdentity") && function.GetParameters().Length == 1 && function.GetParameters()[0].ParameterType == typeof(long));
+                System.Reflection.MethodInfo identityMethod = players.GetType().GetMethods(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic).FirstOrDefault(method => (method.Name == "TryGetIdentity" || method.Name == "GetIdentity") && method.GetParameters().Length == 1 && method.GetParameters()[0].ParameterType == typeof(long));
                 object identity = identityMethod?.Invoke(players, new object[] { metric.OwnerIdentityId });
                 metric.OwnerName = Convert.ToString(identity?.GetType().GetProperty("DisplayName")?.GetValue(identity, null));
-                System.Reflection.MethodInfo steamMethod = players.GetType().GetMethods(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic).FirstOrDefault(function => function.Name == "TryGetSteamId" && function.GetParameters().Length == 1 && function.GetParameters()[0].ParameterType == typeof(long));
+                System.Reflection.MethodInfo steamMethod = players.GetType().GetMethods(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic).FirstOrDefault(method => method.Name == "TryGetSteamId" && method.GetParameters().Length == 1 && method.GetParameters()[0].ParameterType == typeof(long));
                 if (steamMethod != null) metric.OwnerSteamId = Convert.ToUInt64(steamMethod.Invoke(players, new object[] { metric.OwnerIdentityId }));
                 object factions = MySession.Static.Factions;
-                object faction = factions.GetType().GetMethods(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic).FirstOrDefault(function => function.Name == "TryGetPlayerFaction" && function.GetParameters().Length == 1)?.Invoke(factions, new object[] { metric.OwnerIdentityId });
+                object faction = factions.GetType().GetMethods(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic).FirstOrDefault(method => method.Name == "TryGetPlayerFaction" && method.GetParameters().Length == 1)?.Invoke(factions, new object[] { metric.OwnerIdentityId });
                 metric.FactionTag = Convert.ToString(faction?.GetType().GetProperty("Tag")?.GetValue(faction, null));
             }
             catch { }
@@ -363,7 +363,7 @@ namespace EvtaNia.Services
             {
                 object groups = typeof(MyCubeGrid).Assembly.GetType("Sandbox.Game.Entities.MyCubeGridGroups")?.GetProperty("Static", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic)?.GetValue(null, null);
                 object physical = groups?.GetType().GetProperty("Physical", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic)?.GetValue(groups, null);
-                object group = physical?.GetType().GetMethods(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic).FirstOrDefault(function => function.Name == "GetGroup" && function.GetParameters().Length == 1)?.Invoke(physical, new object[] { grid });
+                object group = physical?.GetType().GetMethods(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic).FirstOrDefault(method => method.Name == "GetGroup" && method.GetParameters().Length == 1)?.Invoke(physical, new object[] { grid });
                 ICollection nodes = group?.GetType().GetProperty("Nodes", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic)?.GetValue(group, null) as ICollection;
                 return nodes == null ? 0 : Math.Max(0, nodes.Count - 1);
             }
