@@ -82,7 +82,7 @@ namespace EvtaNia
 
         public void InvokeOnGameThread(Action action)
         {
-            if (action != null) Torch.InvokeBlocking(action, -1, "InvokeOnGameThread");
+            if (action != null) Torch.InvokeBlocking(action);
         }
 
         public double GetSimulationSpeed()

@@ -80,7 +80,7 @@ namespace EvtaNia.Commands
         public void WebhookTest()
         {
             var plugin = EvtaNiaPlugin.Instance;
-            _ = System.Threading.Tasks.Task.Run((async () => plugin.WriteDiagnostic(await DiscordProfilerWebhook.SendTestAsync(plugin.Config))));
+            _ = System.Threading.Tasks.Task.Run(async () => plugin.WriteDiagnostic(await DiscordProfilerWebhook.SendTestAsync(plugin.Config)));
             Context.Respond(CommandPresentation.Header("DISCORD DELIVERY") + "\n" + CommandPresentation.Status("Test embed", true, "Queued off the simulation thread") + "\n" + CommandPresentation.Footer("Check Discord or Diagnostics.log for delivery confirmation."));
         }
 
