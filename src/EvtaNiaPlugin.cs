@@ -112,8 +112,7 @@ namespace EvtaNia
             Directory.CreateDirectory(Config.DataDirectory);
             CommandPresentation.Configure(Config.InGameCommandLayout, Config.InGameGaugeWidth);
             DataStore = new ProfilerDataStore(Config);
-            var assembly = Assembly.GetExecutingAssembly();
-            DataStore.CheckRuntimeFingerprint(assembly);
+            DataStore.CheckRuntimeFingerprint(Assembly.GetExecutingAssembly());
             Sampler = new ProfilerSampler(this);
         }
 

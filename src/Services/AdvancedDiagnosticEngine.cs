@@ -47,7 +47,7 @@ namespace EvtaNia.Services
             return grids.Where(item => item.OwnerIdentityId != 0).GroupBy(item => item.OwnerIdentityId).Select(group =>
             {
                 var pressure = WeightedTop(group.Select(item => item.Pressure.Value));
-                var player = new PlayerPressureMetric
+                return new PlayerPressureMetric
                 {
                     IdentityId = group.Key,
                     SteamId = group.Select(item => item.OwnerSteamId).FirstOrDefault(item => item != 0),
@@ -63,7 +63,6 @@ namespace EvtaNia.Services
                     Confidence = Math.Min(90, 25 + (group.Any(item => item.ActiveTools > 0) ? 20 : 0) + (group.Any(item => item.MechanicalBlocks > 0) ? 15 : 0) + pressure / 3),
                     Finding = "Activity associated with this player's sampled grids currently has " + pressure + "/100 estimated pressure. Ownership alone is not treated as causation."
                 };
-                return player;
             }).OrderByDescending(item => item.AssociatedPressure).ToList();
         }
 

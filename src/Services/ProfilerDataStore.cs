@@ -52,7 +52,7 @@ namespace EvtaNia.Services
                 history.Add(snapshot);
                 history.RemoveAll(item => item.TimestampUtc < snapshot.TimestampUtc.AddMinutes(-config.HistoryMinutes));
                 while (baselineRows.Count > 0 && baselineRows.Keys.First() < snapshot.TimestampUtc.AddHours(-config.BaselineHours)) baselineRows.Remove(baselineRows.Keys.First());
-                baselineRows[snapshot.TimestampUtc] = new[] { snapshot.SimulationSpeed, snapshot.ProcessCpuPercent, snapshot.WorkingSetMb, snapshot.EntityCount, snapshot.FloatingObjectCount, snapshot.GridCount, (double)snapshot.BlockCount };
+                baselineRows[snapshot.TimestampUtc] = new[] { snapshot.SimulationSpeed, snapshot.ProcessCpuPercent, snapshot.WorkingSetMb, snapshot.EntityCount, snapshot.FloatingObjectCount, snapshot.GridCount, snapshot.BlockCount };
                 if (config.EnableCsvHistory)
                 {
                     string path = Path.Combine(Folder("History"), "history-" + snapshot.TimestampUtc.ToString("yyyy-MM-dd") + ".csv");
