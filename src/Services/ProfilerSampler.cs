@@ -104,7 +104,7 @@ namespace EvtaNia.Services
                 snapshot.HealthScore = 0;
                 return snapshot;
             }
-            List<GridMetric> detailedGrids = new List<GridMetric>();
+            List<GridMetric> grids = new List<GridMetric>();
             int startIndex = detailedGridCursor;
             int detailsBuilt = 0;
             int gridIndex = 0;
@@ -145,12 +145,12 @@ namespace EvtaNia.Services
                 metric.Pressure = DiagnosticScoring.ScoreGrid(metric, plugin.Config);
                 metric.PressureScore = metric.Pressure.Value;
                 snapshot.TotalPcu += Math.Max(0, pcu);
-                detailedGrids.Add(metric);
+                grids.Add(metric);
                 gridIndex++;
             }
-            detailedGridCursor = detailedGrids.Count == 0 || startIndex + detailsBuilt >= detailedGrids.Count ? 0 : startIndex + detailsBuilt;
+            detailedGridCursor = grids.Count == 0 || startIndex + detailsBuilt >= grids.Count ? 0 : startIndex + detailsBuilt;
             if (refreshDetails && detailsBuilt > 0) lastDetailedAnalysisUtc = DateTime.UtcNow;
-            snapshot.AllGrids = detailedGrids;
+            snapshot.AllGrids = grids;
             clock.Stop(); snapshot.ProfilerOverhead.GameCollectionMs = clock.Elapsed.TotalMilliseconds;
 
             Stopwatch analysisClock = Stopwatch.StartNew();
